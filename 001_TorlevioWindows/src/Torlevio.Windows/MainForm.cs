@@ -217,7 +217,7 @@ sealed partial class MainForm : Form
             return;
         }
         if (trialTip is not null || trialTipPersistenceFailed || !trialTipPolicy.CanShow(now, base_context)) return;
-        var candidate = new TrialTipForm(text, UiFontName);
+        var candidate = new TrialTipForm(text, UiFontName, () => preferences.TrialTimeRemaining(DateTimeOffset.UtcNow));
         var candidateTrigger = trialTipPolicy.Trigger;
         candidate.DismissRequested += () =>
         {
@@ -231,7 +231,7 @@ sealed partial class MainForm : Form
             RecordTrialTipEvent("trial_tip_unlock_clicked");
             HideTrialTip();
             ShowSettings();
-            SelectPage(2, source: "typing_trial_tip", metadata: metadata);
+            SelectPage(2, source: "typing_trial_tip", sourceMetadata: metadata);
         };
         try
         {

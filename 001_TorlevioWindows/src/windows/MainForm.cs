@@ -75,7 +75,7 @@ internal sealed partial class MainForm : Form
         offer.Controls.Add(startUsing);
         var buy = new ActionButton { Text = $"{text.Get("paywall_direct_cta")} · US$6.99", Width = 245, Height = 46, Tag = "primary", Margin = new Padding(2, 8, 2, 8) };
         purchaseButton = buy;
-        buy.Click += (_, _) => WindowsIntegration.Open(license.CheckoutUrl.ToString());
+        buy.Click += async (_, _) => await RunBillingAsync(BuyAsync);
         offer.Controls.Add(buy);
         var secondaryLinks = new TableLayoutPanel { Name = "purchase-secondary-links", Width = 245, Height = 30, ColumnCount = 2, RowCount = 1, RightToLeft = RightToLeft.No, Margin = new Padding(2, 0, 2, 8), Padding = Padding.Empty };
         secondaryLinks.ColumnStyles.Add(new ColumnStyle(SizeType.Percent, 50));
@@ -83,7 +83,7 @@ internal sealed partial class MainForm : Form
         secondaryLinks.RowStyles.Add(new RowStyle(SizeType.Percent, 100));
         var check = new LinkLabel { Text = text.Get("paywall_check_activation"), Dock = DockStyle.Fill, Font = new Font(UiFontName, 9.5f, FontStyle.Regular), LinkBehavior = LinkBehavior.HoverUnderline, AutoEllipsis = false, TextAlign = ContentAlignment.TopLeft, RightToLeft = text.Code == "ar" ? RightToLeft.Yes : RightToLeft.No, Margin = new Padding(0, 4, 6, 4), AccessibleName = text.Get("paywall_check_activation") };
         purchaseCheckButton = check;
-        check.LinkClicked += async (_, _) => { check.Enabled = false; try { await license.FinishCheckoutActivationAsync(); } finally { check.Enabled = true; } updatePurchaseState?.Invoke(true); };
+        check.LinkClicked += async (_, _) => { check.Enabled = false; try { await RunBillingAsync(license.RefreshPendingCheckoutAsync); } finally { check.Enabled = true; } updatePurchaseState?.Invoke(true); };
         var restoreHeading = new LinkLabel
         {
             Text = text.Get("restore_purchase"), Dock = DockStyle.Fill, Font = new Font(UiFontName, 9.5f, FontStyle.Regular), LinkBehavior = LinkBehavior.HoverUnderline, AutoEllipsis = false,
@@ -101,9 +101,13 @@ internal sealed partial class MainForm : Form
         {
             if (string.IsNullOrWhiteSpace(keyBox.Text)) return;
             restore.Enabled = false;
-            await license.ActivateAsync(keyBox.Text);
+            await RunBillingAsync(async () =>
+            {
+                try { error = await license.ActivateKeyAsync(keyBox.Text) ? null : text.Get("purchase_not_active"); }
+                catch (LicenseActivationRefusedException) { error = text.WindowsActivationRefused; }
+                catch (ArgumentException) { error = text.WindowsRestoreHint; }
+            });
             restore.Enabled = true;
-            errorLabel.Text = license.ErrorMessage ?? text.License("LicenseStatus");
         };
         offer.Controls.Add(hint);
         offer.Controls.Add(keyBox);
@@ -156,10 +160,10 @@ internal sealed partial class MainForm : Form
             if (access != true)
             {
                 var ok = license.IsPurchased;
-                accessLabel.Text = ok ? text.License("LicenseStatus") : license.DataSecurityMessage?.Length > 0 ? license.DataSecurityMessage : text.Get("purchase_not_active");
+                accessLabel.Text = ok ? text.Get("license_active") : license.IdentityRecoveryRequired ? text.Get("license_recovery_required") : text.Get("purchase_not_active");
                 accessLabel.Visible = true;
-                buy.Text = ok ? text.Get("update_purchase") : (license.WebsiteError?.Length > 0 ? license.WebsiteError : $"{text.Get("paywall_direct_cta")} · US$6.99");
-                buy.Enabled = ok || string.IsNullOrEmpty(license.WebsiteError);
+                buy.Text = ok ? text.Get("update_purchase") : (error?.Length > 0 ? error : $"{text.Get("paywall_direct_cta")} · US$6.99");
+                buy.Enabled = ok || string.IsNullOrEmpty(error);
                 check.Text = text.Get("paywall_check_activation");
                 check.Visible = !ok;
                 keyBox.Visible = false; restore.Visible = false;
@@ -252,7 +256,7 @@ internal sealed partial class MainForm : Form
         {
             foreach (Control control in parent.Controls)
             {
-                control.BackColor = Equals(control.Tag, "brand-mark") ? dark ? accent : Color.FromArgb(39, 164, 184) : control is StatusBadge ? (dark ? Color.FromArgb(29, 65, 76) : Color.FromArgb(222, 239, 244)) : control is Label or CheckBox ? Color.Transparent : Equals(control.Tag, "sidebar") || Equals(control.Tag, "navigation") ? sidebar : control is SettingsCard or RoundedFlowPanel ? surface : Equals(control.Tag, "offer-price-cluster") || (control is TrackBar && parent is SettingsCard) ? surface : control is ComboBox or Button or TextBox ? dark ? Color.FromArgb(39, 54, 64) : Color.FromArgb(236, 242, 244) : background;
+                control.BackColor = Equals(control.Tag, "brand-mark") ? dark ? accent : Color.FromArgb(39, 164, 184) : control is StatusBadge ? (dark ? Color.FromArgb(29, 65, 76) : Color.FromArgb(222, 239, 244)) : control is System.Windows.Forms.Label or CheckBox ? Color.Transparent : Equals(control.Tag, "sidebar") || Equals(control.Tag, "navigation") ? sidebar : control is SettingsCard or RoundedFlowPanel ? surface : Equals(control.Tag, "offer-price-cluster") || (control is TrackBar && parent is SettingsCard) ? surface : control is ComboBox or Button or TextBox ? dark ? Color.FromArgb(39, 54, 64) : Color.FromArgb(236, 242, 244) : background;
                 control.ForeColor = control == errorLabel || control == audioStatusLabel ? Color.IndianRed : Equals(control.Tag, "brand-mark") || Equals(control.Tag, "brand") ? Color.White : Equals(control.Tag, "sidebar-muted") ? Color.FromArgb(151, 180, 190) : Equals(control.Tag, "status") || Equals(control.Tag, "status-badge") ? accent : control is TrackBar ? accent : Equals(control.Tag, "muted") ? muted : foreground;
                 if (control is PictureBox) control.BackColor = surface;
                 if (control is SettingsCard settingsCard) settingsCard.SetBorderColor(dark ? Color.FromArgb(50, 66, 75) : Color.FromArgb(224, 232, 235));

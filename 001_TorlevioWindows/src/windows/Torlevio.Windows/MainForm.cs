@@ -318,6 +318,7 @@ sealed partial class MainForm : Form
         background.CheckedChanged += (_, _) =>
         {
             preferences.BackgroundMode = background.Checked;
+            audio.SetBackgroundMode(preferences.BackgroundMode);
             SavePreferences();
         };
 
