@@ -8,12 +8,6 @@ sealed partial class MainForm : Form
     {
         Color border = Color.Gainsboro;
 
-        public RoundedFlowPanel()
-        {
-            DoubleBuffered = true;
-            ResizeRedraw = true;
-        }
-
         public void SetBorderColor(Color color)
         {
             border = color;
@@ -24,6 +18,7 @@ sealed partial class MainForm : Form
         {
             base.OnResize(eventargs);
             SetRoundedRegion(this, 24);
+            Invalidate();
         }
 
         protected override void OnPaint(PaintEventArgs e)
@@ -36,33 +31,23 @@ sealed partial class MainForm : Form
         }
     }
 
+    // Cards only stand in groups here: the group draws the rounded border, a card the divider below it.
     sealed class SettingsCard : TableLayoutPanel
     {
-        Color border = Color.Gainsboro;
+        Color divider = Color.Gainsboro;
         public bool Grouped { get; set; }
         public bool DrawDivider { get; set; }
 
-        public SettingsCard()
-        {
-            DoubleBuffered = true;
-            ResizeRedraw = true;
-        }
+        public SettingsCard() => ResizeRedraw = true;
 
-        public void SetBorderColor(Color color)
-        {
-            border = color;
-            Invalidate();
-        }
+        public void SetBorderColor(Color color) => divider = color;
 
         protected override void OnPaint(PaintEventArgs e)
         {
             base.OnPaint(e);
-            using var pen = new Pen(border);
-            if (DrawDivider) e.Graphics.DrawLine(pen, Padding.Left, Height - 1, Width - Padding.Right, Height - 1);
-            if (Grouped) return;
-            e.Graphics.SmoothingMode = SmoothingMode.AntiAlias;
-            using var path = RoundedBorderPath(ClientRectangle, 12);
-            e.Graphics.DrawPath(pen, path);
+            if (!DrawDivider) return;
+            using var pen = new Pen(divider);
+            e.Graphics.DrawLine(pen, Padding.Left, Height - 1, Width - Padding.Right, Height - 1);
         }
     }
 
