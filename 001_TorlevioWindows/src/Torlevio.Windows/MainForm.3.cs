@@ -128,9 +128,8 @@ sealed partial class MainForm : Form
         enabledForHook = preferences.Enabled && preferences.CanPlay(now, purchased);
         eligibleForTrialTip = TrialTipContextAt(now).Active;
         tray.Text = preferences.ShowNameInTray ? $"Torlevio · {status}" : status;
-        if (navButtons is null) return;
         headerStatusLabel.Text = status;
-        navButtons[2].Visible = !purchased;
+        navButtons![2].Visible = !purchased;
         if (license.IdentityRecoveryRequired && !purchased) restoreExpanded = true;
         accessLabel.Text = purchased ? text.Get("license_active") : license.IdentityRecoveryRequired ? text.Get("license_recovery_required") : text.Get("purchase_not_active");
         errorLabel.Text = error ?? "";
@@ -179,7 +178,7 @@ sealed partial class MainForm : Form
         var purchased = license.IsPurchased;
         var days = preferences.TrialDaysRemaining(DateTimeOffset.UtcNow);
         if (Interlocked.Exchange(ref typedKeys, 0) > 0)
-            telemetry.RecordActivity(DateTimeOffset.UtcNow, preferences.CanPlay(DateTimeOffset.UtcNow, purchased), purchased ? "purchased" : days > 0 ? "trial" : "expired");
+            telemetry.RecordActivity(DateTimeOffset.UtcNow, purchased || days > 0, purchased ? "purchased" : days > 0 ? "trial" : "expired");
         if (trayMenuPurchased != purchased || trayMenuTrialDays != days) BuildTrayMenu();
     }
 
