@@ -69,7 +69,8 @@ public sealed class BillingStandIn : HttpMessageHandler
             {
                 ("GET", "status") => Status(installation),
                 ("POST", "license-restore") => Restore(installation, body),
-                ("POST", "checkout") => Checkout(installation),
+                // An installation that holds a paid licence is answered as its status is.
+                ("POST", "checkout") => installation.LicenseKey is null ? Checkout(installation) : Status(installation),
                 ("POST", "creem-live-handoff") => Handoff(installation, (string?)body["handoff"]),
                 ("POST", "telemetry") => Telemetry(installation, body),
                 // No Pancake checkout is ever handed out, so no Pancake ticket is known.

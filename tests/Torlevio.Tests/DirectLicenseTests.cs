@@ -47,6 +47,13 @@ public sealed class DirectLicenseTests : IDisposable
             Assert.False(license.AwaitingActivation);
             Assert.True(license.CanCopyRecoveryCode);
             Assert.NotNull(await license.ReadRecoveryCodeAsync());
+
+            // "Refresh purchase" on a purchased licence keeps it, as BuyAsync runs it.
+            Assert.Null(await license.BeginCheckoutAsync("en"));
+            Assert.True(license.IsPurchased);
+            await license.RefreshAsync();
+            Assert.True(license.IsPurchased);
+            Assert.False(license.AwaitingActivation);
         }
 
         // A restart validates the stored key and instance with the store.

@@ -21,6 +21,10 @@ public class TrialTipPolicyTests
         Assert.True(policy.RecordShown(Start.AddMinutes(2), Active));
         Assert.Equal([Start.AddMinutes(2)], policy.State.ShownAtUtc);
         Assert.False(policy.CanShow(Start.AddMinutes(2), Active));
+        // Keys typed while the tip is on screen or the paywall is open do not bring the next tip.
+        policy.RecordEligibleKeys(2000, Start.AddMinutes(2), Active with { TipVisible = true });
+        policy.RecordEligibleKeys(2000, Start.AddMinutes(2), Active with { EntrypointVisible = true });
+        Assert.False(policy.CanShow(Start.AddMinutes(2), Active));
         policy.RecordEligibleKeys(1999, Start.AddMinutes(3), Active);
         Assert.False(policy.CanShow(Start.AddMinutes(3), Active));
         policy.RecordEligibleKeys(1, Start.AddMinutes(4), Active);

@@ -135,8 +135,8 @@ sealed partial class MainForm : Form
         errorLabel.Text = error ?? "";
         audioStatusLabel.Text = audio.OutputAvailable ? "" : text.AudioUnavailable;
         aboutRecoveryLink.Visible = license.CanCopyRecoveryCode;
+        updatePurchaseState?.Invoke(!purchased);
         purchaseTrialCopy.Visible = purchaseCheckoutNote.Visible = !purchased;
-        updatePurchaseState?.Invoke(purchased);
         foreach (var control in restoreEntryControls ?? []) control.Visible = restoreExpanded;
     }
 
@@ -183,7 +183,7 @@ sealed partial class MainForm : Form
     }
 
     static bool IsBillingError(Exception exception) => exception is HttpRequestException or TaskCanceledException or IOException
-        or JsonException or UnauthorizedAccessException or CryptographicException;
+        or InvalidDataException or JsonException or UnauthorizedAccessException or CryptographicException;
 
     // Runs a billing call from an event handler: its errors become the form's error state, never an exception.
     async Task RunBillingAsync(Func<Task> call)

@@ -217,7 +217,7 @@ sealed partial class MainForm : Form
             return;
         }
         if (trialTip is not null || trialTipPersistenceFailed || !trialTipPolicy.CanShow(now, base_context)) return;
-        var candidate = new TrialTipForm(text, UiFontName, () => preferences.TrialTimeRemaining(DateTimeOffset.UtcNow));
+        var candidate = new TrialTipForm(text, UiFontName);
         var candidateTrigger = trialTipPolicy.Trigger;
         candidate.DismissRequested += () =>
         {

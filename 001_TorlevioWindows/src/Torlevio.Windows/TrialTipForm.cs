@@ -6,18 +6,16 @@ internal sealed class TrialTipForm : Form
     private const int WS_EX_NOACTIVATE = 0x08000000;
 
     private readonly Localizer text;
-    private readonly Func<TimeSpan> remaining;
-    private readonly Label remainingLabel;
+    private readonly Label title;
     private readonly Button unlockButton;
     private readonly Button dismissButton;
 
     public event Action? UnlockRequested;
     public event Action? DismissRequested;
 
-    public TrialTipForm(Localizer text, string fontName, Func<TimeSpan> remaining)
+    public TrialTipForm(Localizer text, string fontName)
     {
         this.text = text;
-        this.remaining = remaining;
         FormBorderStyle = FormBorderStyle.None;
         StartPosition = FormStartPosition.Manual;
         ShowInTaskbar = false;
@@ -33,17 +31,16 @@ internal sealed class TrialTipForm : Form
             RightToLeftLayout = true;
         }
 
-        var title = new Label { Text = text.Get("trial_tip_title"), Font = new Font(fontName, 11f, FontStyle.Bold), AutoSize = true, MaximumSize = new Size(300, 0), Margin = new Padding(0, 0, 0, 4) };
-        remainingLabel = new Label { AutoSize = true, MaximumSize = new Size(300, 0), Margin = new Padding(0, 0, 0, 10) };
-        unlockButton = new Button { Text = text.Get("unlock_full_version"), AutoSize = true, Enabled = false, Margin = new Padding(0, 0, 8, 0) };
-        dismissButton = new Button { Text = text.Get("trial_tip_dismiss"), AutoSize = true, Enabled = false, Margin = Padding.Empty };
+        title = new Label { Font = new Font(fontName, 11f, FontStyle.Bold), AutoSize = true, MaximumSize = new Size(300, 0), Margin = new Padding(0, 0, 0, 10) };
+        unlockButton = new Button { AutoSize = true, Enabled = false, Margin = new Padding(0, 0, 8, 0) };
+        dismissButton = new Button { AutoSize = true, Enabled = false, Margin = Padding.Empty };
         unlockButton.Click += (_, _) => UnlockRequested?.Invoke();
         dismissButton.Click += (_, _) => DismissRequested?.Invoke();
 
         var buttons = new FlowLayoutPanel { AutoSize = true, AutoSizeMode = AutoSizeMode.GrowAndShrink, WrapContents = false, Margin = Padding.Empty };
         buttons.Controls.AddRange([unlockButton, dismissButton]);
         var content = new FlowLayoutPanel { AutoSize = true, AutoSizeMode = AutoSizeMode.GrowAndShrink, FlowDirection = FlowDirection.TopDown, WrapContents = false, Padding = new Padding(16, 14, 16, 12), Margin = Padding.Empty };
-        content.Controls.AddRange([title, remainingLabel, buttons]);
+        content.Controls.AddRange([title, buttons]);
         content.Paint += (_, e) => e.Graphics.DrawRectangle(SystemPens.ControlDark, 0, 0, content.Width - 1, content.Height - 1);
         Controls.Add(content);
         UpdateCopy();
@@ -63,8 +60,9 @@ internal sealed class TrialTipForm : Form
 
     public void UpdateCopy()
     {
-        var hours = Math.Max(0, (int)Math.Ceiling(remaining().TotalHours));
-        remainingLabel.Text = text.Get("trial_tip_remaining").Replace("%d", hours.ToString());
+        title.Text = text.Get("trial_tip_title");
+        unlockButton.Text = text.Get("unlock_full_version");
+        dismissButton.Text = text.Get("trial_tip_dismiss");
     }
 
     public void SetActionsEnabled(bool enabled)

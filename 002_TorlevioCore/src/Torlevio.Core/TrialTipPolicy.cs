@@ -24,7 +24,7 @@ public sealed class TrialTipPolicy
     {
         if (ClockWentBack(now)) return;
         State.LastObservedUtc = now;
-        if (context.Active) State.EligibleKeysSinceTip += count;
+        if (context.Active && !context.PaywallOpen && !context.TipVisible) State.EligibleKeysSinceTip += count;
     }
 
     public bool CanShow(DateTimeOffset now, TrialTipContext context) =>

@@ -302,7 +302,7 @@ sealed partial class MainForm : Form
 
         var volume = new TrackBar
         {
-            Minimum = 0, Maximum = 100, TickFrequency = 10, Width = 265, Value = (int)(preferences.Volume * 100)
+            Minimum = 0, Maximum = 100, TickFrequency = 10, Width = 265, Value = (int)Math.Round(preferences.Volume * 100)
         };
         audioVolumeSlider = volume;
         var volumeRow = Row(text.Get("volume") + $" · {volume.Value}%", volume);
