@@ -136,6 +136,12 @@ sealed partial class MainForm : Form
             ShowInTaskbar = false;
             return;
         }
+        base.OnFormClosing(e);
+    }
+
+    // Released once the form really closes: a shutdown that another program cancels raises FormClosing but not FormClosed.
+    protected override void OnFormClosed(FormClosedEventArgs e)
+    {
         heartbeat.Stop();
         HideTrialTip();
         eligibleForTrialTip = false;
@@ -150,7 +156,7 @@ sealed partial class MainForm : Form
         telemetry.Dispose();
         license.Dispose();
         updateChecker.Dispose();
-        base.OnFormClosing(e);
+        base.OnFormClosed(e);
     }
 
     static void SetRoundedRegion(Control control, int diameter)
