@@ -17,91 +17,91 @@ internal sealed partial class MainForm : Form
     private async void StartupCheck()
     {
         string? purchaseTicket = this.purchaseTicket; this.purchaseTicket = null;
-        if (db.startupCheck)
+        if (startupCheck)
         {
-            if (db.packs.Count != 14) { db.error = $"Expected 14 sound packs, found {db.packs.Count}"; Application.Exit(); return; }
-            bool outputAvailable = db.audio.OutputAvailable;
-            if (requireAudio && !outputAvailable) { db.error = "An audio output device is required for the playback check."; Application.Exit(); return; }
-            string originalPackId = db.preferences.SoundPackId;
-            foreach (var pack in db.packs)
+            if (packs.Count != 14) { error = $"Expected 14 sound packs, found {packs.Count}"; Application.Exit(); return; }
+            bool outputAvailable = audio.OutputAvailable;
+            if (requireAudio && !outputAvailable) { error = "An audio output device is required for the playback check."; Application.Exit(); return; }
+            string originalPackId = preferences.SoundPackId;
+            foreach (var pack in packs)
             {
-                await db.SelectPackAsync(pack.Id);
-                if (db.error != null || db.preferences.SoundPackId != pack.Id) { db.error = $"Could not load sound pack {pack.Id}: {db.error}"; Application.Exit(); return; }
+                await SelectPackAsync(pack.Id);
+                if (error != null || preferences.SoundPackId != pack.Id) { error = $"Could not load sound pack {pack.Id}: {error}"; Application.Exit(); return; }
                 if (outputAvailable)
                 {
-                    if (!db.audio.OutputAvailable) { db.error = $"Audio output stopped while checking {pack.Id}."; Application.Exit(); return; }
-                    long before = db.audio.RenderedSoundCount;
-                    db.audio.Play(30);
-                    for (int i = 0; i < 80 && db.audio.RenderedSoundCount == before; ++i) await Task.Delay(25);
-                    if (db.audio.RenderedSoundCount == before) { db.error = $"Audio callback did not receive the A-key sound from {pack.Id}."; Application.Exit(); return; }
-                    ++db.audioSmokePackCount;
+                    if (!audio.OutputAvailable) { error = $"Audio output stopped while checking {pack.Id}."; Application.Exit(); return; }
+                    long before = audio.RenderedSoundCount;
+                    audio.Play(30);
+                    for (int i = 0; i < 80 && audio.RenderedSoundCount == before; ++i) await Task.Delay(25);
+                    if (audio.RenderedSoundCount == before) { error = $"Audio callback did not receive the A-key sound from {pack.Id}."; Application.Exit(); return; }
+                    ++audioSmokePackCount;
                 }
             }
-            await db.SelectPackAsync(originalPackId);
-            if (db.error != null) { db.error = $"Could not restore sound pack {originalPackId}: {db.error}"; Application.Exit(); return; }
-            var resume = Message.Create(db.Handle, WmPowerBroadcast, (nint)18, IntPtr.Zero);
-            db.WndProc(ref resume);
-            var session = Message.Create(db.Handle, WmWtsSessionChange, (nint)8, IntPtr.Zero);
-            db.WndProc(ref session);
-            try { db.ValidateSettingsInteractions(); } catch (Exception error) { db.error = $"Settings interaction check failed: {error.Message}"; Application.Exit(); return; }
+            await SelectPackAsync(originalPackId);
+            if (error != null) { error = $"Could not restore sound pack {originalPackId}: {error}"; Application.Exit(); return; }
+            var resume = Message.Create(Handle, WmPowerBroadcast, (nint)18, IntPtr.Zero);
+            WndProc(ref resume);
+            var session = Message.Create(Handle, WmWtsSessionChange, (nint)8, IntPtr.Zero);
+            WndProc(ref session);
+            try { ValidateSettingsInteractions(); } catch (Exception exception) { error = $"Settings interaction check failed: {exception.Message}"; Application.Exit(); return; }
             string? screenshotDirectory = Environment.GetEnvironmentVariable("TORLEVIO_SMOKE_SCREENSHOT_DIR");
-            if (!string.IsNullOrWhiteSpace(screenshotDirectory)) try { db.CaptureSettingsScreenshots(screenshotDirectory); } catch (Exception error) { db.error = $"Settings screenshot check failed: {error.Message}"; }
+            if (!string.IsNullOrWhiteSpace(screenshotDirectory)) try { CaptureSettingsScreenshots(screenshotDirectory); } catch (Exception exception) { error = $"Settings screenshot check failed: {exception.Message}"; }
             Application.Exit(); return;
         }
-        if (db.startHidden) db.Hide();
+        if (startHidden) Hide();
         if (creemPurchaseReturn)
         {
             creemPurchaseReturn = false;
-            await db.HandleCreemPurchaseReturnAsync(purchaseTicket);
+            await HandleCreemPurchaseReturnAsync(purchaseTicket);
             purchaseTicket = null;
-            if (db.waitingForPurchaseReturn) { db.quitting = true; db.Close(); return; }
-            await db.SelectPackAsync(db.preferences.SoundPackId);
+            if (waitingForPurchaseReturn) { quitting = true; Close(); return; }
+            await SelectPackAsync(preferences.SoundPackId);
             return;
         }
-        if (purchaseTicket == null && db.preferences.LaunchAtLogin)
+        if (purchaseTicket == null && preferences.LaunchAtLogin)
         {
             try { WindowsIntegration.EnsureLaunchAtLogin(); }
-            catch (Exception error) when (error is UnauthorizedAccessException or IOException or System.Security.SecurityException or InvalidOperationException)
+            catch (Exception exception) when (exception is UnauthorizedAccessException or IOException or System.Security.SecurityException or InvalidOperationException)
             {
-                db.preferences.LaunchAtLogin = false; db.SavePreferences(); db.SyncLaunchAtLoginSelection();
+                preferences.LaunchAtLogin = false; SavePreferences(); SyncLaunchAtLoginSelection();
             }
         }
         if (purchaseTicket != null)
         {
-            await db.HandlePurchaseReturnAsync(purchaseTicket);
-            if (db.waitingForPurchaseReturn) { db.quitting = true; db.Close(); return; }
-            await db.SelectPackAsync(db.preferences.SoundPackId);
+            await HandlePurchaseReturnAsync(purchaseTicket);
+            if (waitingForPurchaseReturn) { quitting = true; Close(); return; }
+            await SelectPackAsync(preferences.SoundPackId);
             return;
         }
-        _ = db.CheckUpdatesAsync(false);
-        await db.SelectPackAsync(db.preferences.SoundPackId);
-        if (db.license.IdentityRecoveryRequired)
+        _ = CheckUpdatesAsync(false);
+        await SelectPackAsync(preferences.SoundPackId);
+        if (license.IdentityRecoveryRequired)
         {
-            db.SelectPage(2, "settings", null);
-            if (db.restoreEntryControls?[1] is TextBox field) field.Focus();
+            SelectPage(2, "settings", null);
+            if (restoreEntryControls?[1] is TextBox field) field.Focus();
             return;
         }
-        try { await db.license.RefreshAsync(); }
-        catch (Exception error) when (error is HttpRequestException or TaskCanceledException or IOException or InvalidDataException or JsonException or UnauthorizedAccessException or System.Security.Cryptography.CryptographicException)
-        { db.error = db.BillingErrorMessage(error); db.UpdateAccess(); }
-        if (db.license.AwaitingActivation) db.license.StartPolling();
-        if (!db.preferences.Enabled && db.preferences.TryRecordTrialReminder(DateTimeOffset.UtcNow, db.license.IsPurchased))
+        try { await license.RefreshAsync(); }
+        catch (Exception exception) when (exception is HttpRequestException or TaskCanceledException or IOException or InvalidDataException or JsonException or UnauthorizedAccessException or System.Security.Cryptography.CryptographicException)
+        { error = BillingErrorMessage(exception); UpdateAccess(); }
+        if (license.AwaitingActivation) license.StartPolling();
+        if (!preferences.Enabled && preferences.TryRecordTrialReminder(DateTimeOffset.UtcNow, license.IsPurchased))
         {
-            db.SavePreferences();
-            db.ShowSettings();
-            db.SelectPage(2, "trial_expired", null);
+            SavePreferences();
+            ShowSettings();
+            SelectPage(2, "trial_expired", null);
         }
     }
 
     private Task<bool> ReportTelemetryAsync(IReadOnlyList<TelemetryEvent> events)
-        => db.license.ReportTelemetryAsync(events, analyticsSession, analyticsVersion, db.preferences.FirstLaunchUtc?.ToUnixTimeMilliseconds());
+        => license.ReportTelemetryAsync(events, analyticsSession, analyticsVersion, preferences.FirstLaunchUtc?.ToUnixTimeMilliseconds());
 
     private void SaveHotkey(int scan, int modifiers)
     {
-        db.preferences.HotkeyScanCode = scan; db.preferences.HotkeyModifiers = modifiers;
-        db.keyboard.HotkeyScan = scan; db.keyboard.HotkeyModifiers = modifiers;
-        if (db.hotkeyButton is { IsDisposed: false } button) button.Text = KeyboardHook.HotkeyLabel(scan, modifiers);
-        db.SavePreferences();
+        preferences.HotkeyScanCode = scan; preferences.HotkeyModifiers = modifiers;
+        keyboard.HotkeyScan = scan; keyboard.HotkeyModifiers = modifiers;
+        if (hotkeyButton is { IsDisposed: false } button) button.Text = KeyboardHook.HotkeyLabel(scan, modifiers);
+        SavePreferences();
     }
 
     private NavigationButton SettingsMenuButton(string name, int index)

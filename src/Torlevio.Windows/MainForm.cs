@@ -65,7 +65,6 @@ sealed partial class MainForm : Form
     DateTime lastLicenseCheck = DateTime.UtcNow, lastDeviceCheck, lastSessionRegistrationAttempt;
     bool sessionNotificationsRegistered;
 
-    MainForm db => this;
     string WindowTitle => "Torlevio";
     bool CanTrackTrialTip => !startupCheck && !waitingForPurchaseReturn;
     string UiFontName => (text.Code switch
