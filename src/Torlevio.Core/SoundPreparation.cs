@@ -46,20 +46,20 @@ public static class SoundPreparation
         for (var channel = 0; channel < 2; channel++)
         {
             var previousInput = 0f;
-            var cutoutput = 0f;
-            var previousCutOutput = 0f;
+            var previousHigh = 0f;
+            var previousDrive = 0f;
             for (var i = channel; i < samples.Length; i += 2)
             {
                 var source = samples[i];
-                float high = 0.98f * (cutoutput + source - previousInput);
+                float high = 0.98f * (previousHigh + source - previousInput);
                 previousInput = source;
-                cutoutput = high;
+                previousHigh = high;
                 var magnitude = Math.Abs(high);
                 var drive = magnitude > 0.5f ? MathF.CopySign(0.5f + (magnitude - 0.5f) / 3, high) : high;
                 drive *= 1.1f;
-                var presence = drive - 0.3f * previousCutOutput;
+                var presence = drive - 0.3f * previousDrive;
                 drive += presence * 0.15f;
-                previousCutOutput = drive;
+                previousDrive = drive;
                 samples[i] = drive;
             }
         }

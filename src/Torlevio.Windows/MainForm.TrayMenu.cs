@@ -59,9 +59,9 @@ sealed partial class MainForm : Form
         trayVolume.DropDownItems.Add(new ToolStripSeparator());
         foreach (var (key, level) in new[] { ("volume_soft", 0.3), ("volume_medium", 0.6), ("volume_loud", 1.0) })
         {
-            var level_item = new ToolStripMenuItem(text.Get(key)) { Tag = level };
-            level_item.Click += (_, _) => SetVolume((int)Math.Round(level * 100));
-            trayVolume.DropDownItems.Add(level_item);
+            var levelItem = new ToolStripMenuItem(text.Get(key)) { Tag = level };
+            levelItem.Click += (_, _) => SetVolume((int)Math.Round(level * 100));
+            trayVolume.DropDownItems.Add(levelItem);
         }
         SyncTrayVolumeSelection();
         menu.Items.Add(trayVolume);
@@ -210,9 +210,9 @@ sealed partial class MainForm : Form
     void UpdateTrialTip()
     {
         var now = DateTimeOffset.UtcNow;
-        var base_context = TrialTipContextAt(now);
+        var baseContext = TrialTipContextAt(now);
         DrainTrialTipActivity(now);
-        if (!base_context.Active || base_context.PaywallOpen)
+        if (!baseContext.Active || baseContext.PaywallOpen)
         {
             HideTrialTip();
             return;
@@ -222,7 +222,7 @@ sealed partial class MainForm : Form
             visibleTip.UpdateCopy();
             return;
         }
-        if (trialTip is not null || trialTipPersistenceFailed || !trialTipPolicy.CanShow(now, base_context)) return;
+        if (trialTip is not null || trialTipPersistenceFailed || !trialTipPolicy.CanShow(now, baseContext)) return;
         var candidate = new TrialTipForm(text, UiFontName);
         var candidateTrigger = trialTipPolicy.Trigger;
         candidate.DismissRequested += () =>
@@ -305,7 +305,7 @@ sealed partial class MainForm : Form
 
         protected override CreateParams CreateParams
         {
-            get { SetStyle((ControlStyles)0x80000, false); return base.CreateParams; }
+            get { SetStyle(ControlStyles.ApplyThemingImplicitly, false); return base.CreateParams; }
         }
 
         protected override void OnMouseEnter(EventArgs e)
