@@ -143,7 +143,7 @@ sealed class AudioEngine : IDisposable
 				runningDeviceId = selectedDevice.ID;
 				// Try the shortest latency first and fall back to longer ones
 				// only if this endpoint rejects it.
-				foreach (var latency in new[] { MaxVoices, 20, 50 })
+				foreach (var latency in new[] { 10, 20, 50 })
 				{
 					try
 					{
@@ -331,7 +331,7 @@ sealed class AudioEngine : IDisposable
 	{
 		private volatile bool clear;
 		private readonly SoundMixer voices = new(MaxVoices);
-		public WaveFormat WaveFormat { get; } = WaveFormat.CreateIeeeFloatWaveFormat(sampleRate, 2);
+		public WaveFormat WaveFormat { get; } = WaveFormat.CreateIeeeFloatWaveFormat(sampleRate, Channels);
 
 		public void ClearVoices() => clear = true;
 

@@ -74,7 +74,7 @@ sealed partial class MainForm : Form
                 Directory.CreateDirectory(languageDirectory);
                 for (var page = 0; page < pages.Length; page++)
                 {
-                    SelectPage(page, null!, null!);
+                    SelectPage(page);
                     pageHost.PerformLayout();
                     if (language == "en" && page == 2 && pageControls![page] is TableLayoutPanel purchasePage)
                     {
@@ -153,7 +153,7 @@ sealed partial class MainForm : Form
                 RebuildUi(0);
                 for (var page = 0; page < pages.Length; page++)
                 {
-                    SelectPage(page, null!, null!);
+                    SelectPage(page);
                     pageHost.PerformLayout();
                     using var bitmap = new Bitmap(Width, Height);
                     DrawToBitmap(bitmap, new Rectangle(Point.Empty, Size));
@@ -227,8 +227,8 @@ sealed partial class MainForm : Form
         };
         var themeRow = Row(text.Get("theme"), theme);
 
-        var ids = (string[])["system", "en", "zh-Hans", "es", "fr", "ar", "ru", "de", "ja", "pt", "hi", "ko"];
-        var labels = (string[])[
+        string[] ids = ["system", "en", "zh-Hans", "es", "fr", "ar", "ru", "de", "ja", "pt", "hi", "ko"];
+        string[] labels = [
             text.Get("language_system"), "English", "简体中文", "Español", "Français", "العربية", "Русский", "Deutsch", "日本語", "Português", "हिन्दी", "한국어"];
         var language = new ModernComboBox { DropDownStyle = ComboBoxStyle.DropDownList, Width = 270 };
         languageCombo = language;
