@@ -394,7 +394,7 @@ sealed class AudioEngine : IDisposable
 		}
 	}
 
-	private const int SampleRate = 48000, Channels = 2, MaxVoices = 10;
+	private const int SampleRate = SoundPreparation.OutputSampleRate, Channels = 2, MaxVoices = 10;
 	private static (float[] Samples, int SampleRate, int Channels) ReadFile(string path)
 	{
 		var decoded = WaveDecoder.Read(path);
